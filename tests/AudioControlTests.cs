@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
+using System.Threading;
+using System.Windows.Forms;
+
+using DSColorSlider;
+
+using NAudio.Mixer;
+using NAudio.Wave;
+
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SellaNex.Tests
+{
+    /// <summary>
+    /// Each test hosts an AudioControl in a shown form, with AUDIO_DEVICES pointing at a device
+    /// file of two Active microphones (the webcam's second) and a Disabled line in.
+    /// </summary>
+    public sealed class AudioControlTests : IDisposable
+    {
+        private const string Realtek = "Microphone (Realtek Audio)";
+        private const string RealtekPath = @"\\?\SWD#MMDEVAPI#{0.0.1.00000000}.{8d2f4c1a}";
+        private const string Webcam = "Microphone (HD Webcam C270)";
+        private const string WebcamPath = @"\\?\usb#vid_046d&pid_0825&mi_02#6&2b0c1a0&0&0002#{65e8773d}\global";
+        private const string WebcamMoniker = @"@device:pnp:\\?\usb#vid_046d&pid_0825&mi_00#6&2b0c1a0&0&0000#{65e8773d}\global";
+        private const string GonePath = @"\\?\usb#vid_0d8c&pid_000c&mi_00#7&1a2b3c4d&0&0000#{65e8773d}\global";
+        private static readonly string DeviceFile = Path.Combine(Path.GetTempPath(), "audio-devices-" + Process.GetCurrentProcess().Id + ".txt");
+        private static readonly string Baseline = "Active\t" + Realtek + "\t" + RealtekPath + "\nActive\t" + Webcam + "\t" + WebcamPath + "\nDisabled\tLine In (Realtek Audio)\t\\\\?\\SWD#MMDEVAPI#{0.0.1.00000000}.{3c5e7a90}\n";
+
+        private readonly Form _form = new Form();
+        private readonly AudioControl _control = new AudioControl();
+
+        static AudioControlTests()
+        {
+            File.WriteAllText(DeviceFile, Baseline);
+            Environment.SetEnvironmentVariable("AUDIO_DEVICES", DeviceFile);
+        }
+
+        public AudioControlTests()
+        {
+            Environment.SetEnvironmentVariable("AUDIO_SERVICE", null);
+            this._form.Controls.Add(this._control);
+            this._form.Show();
+            this._control.InitializeAudioControl();
+        }
+
+        public void Dispose()
+        {
+            this._form.Dispose();
+        }
+
+        private ToolStripDropDownButton List => this.Item<ToolStripDropDownButton>("tstripMicrophoneList");
+        private ToolStripMenuItem[] Items => this.List.DropDownItems.Cast<ToolStripMenuItem>().ToArray();
+        private ToolStripMenuItem Selected => this._control.GetSelectedAudioDeviceItem();
+        private ColorSlider Slider => this._control.Controls.OfType<ColorSlider>().Single();
+        private PictureBox Warning => this._control.Controls.OfType<PictureBox>().Single();
+
+        [Fact]
+        public void ListsEachActiveMicrophoneWithItsDevicePath()
+        {
+            Assert.True(this._control.AudioDeviceAvailable);
+            Assert.Equal(new[] { Realtek, Webcam }, this.Items.Select(item => item.Text));
+            Assert.Equal(new[] { RealtekPath, WebcamPath }, this.Items.Select(item => item.Tag));
+        }
+
+        private T Item<T>(string name) where T : ToolStripItem
+        {
+            return (T)this._control.Controls.OfType<ToolStrip>().Select(strip => strip.Items[name]).First(item => item != null);
+        }
+
+        private static int MixerVolume(int waveInDevice)
+        {
+            using (var waveIn = new WaveInEvent { DeviceNumber = waveInDevice })
+            {
+                return (int)Math.Round(waveIn.GetMixerLine().Controls.OfType<UnsignedMixerControl>().First().Percent);
+            }
+        }
+
+        private static Color Pixel(string image)
+        {
+            var resources = new ResourceManager("SellaNex.Properties.Resources", typeof(AudioControl).Assembly);
+            return ((Bitmap)resources.GetObject(image)).GetPixel(0, 0);
+        }
+
+        // Input as the slider receives it from the window system.
+        private static void Send(Control control, string handler, EventArgs e)
+        {
+            typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
+        // The monitor reads the file on its own thread, so it is replaced in one step.
+        private static void WriteDevices(string devices)
+        {
+            File.WriteAllText(DeviceFile + ".new", devices);
+            File.Replace(DeviceFile + ".new", DeviceFile, null);
+        }
+
+        private static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+        {
+            for (var end = DateTime.Now.AddMilliseconds(milliseconds); !condition() && DateTime.Now < end; Thread.Sleep(20))
+            {
+                Application.DoEvents();
+            }
+
+            return condition();
+        }
+    }
+}
