@@ -440,8 +440,8 @@ namespace SellaNex
             else
             {
                 this.tstripVolumeLevel.ToolTipText = this._audioCaptureEnabled ?
-                    Properties.Resources.MuteMessage :
-                    Properties.Resources.UnMuteMessage;
+                    Properties.Resources.UnMuteMessage :
+                    Properties.Resources.MuteMessage;
             }
         }
 

@@ -71,6 +71,119 @@ namespace SellaNex.Tests
             Assert.Equal(new[] { RealtekPath, WebcamPath }, this.Items.Select(item => item.Tag));
         }
 
+        [Fact]
+        public void SelectsTheWebcamsOwnMicrophoneElseTheFirst()
+        {
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            Assert.Same(this.Items[1], this.Selected);
+            Assert.Equal(75, 100 - this.Slider.Value);
+            Assert.True(this._control.AudioCaptureEnabled);
+
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker.Replace("pid_0825", "pid_0990"));
+            Assert.Equal(new[] { CheckState.Indeterminate, CheckState.Unchecked }, this.Items.Select(item => item.CheckState).ToArray());
+            this._control.SelectBuiltInAudioDeviceOf(null);
+            Assert.Same(this.Items[0], this.Selected);
+        }
+
+        [Fact]
+        public void RestoresASavedMicrophoneOrShowsItAsNotAvailable()
+        {
+            this._control.LoadAudioDevice(new AudioDevice(Webcam, WebcamPath, 40, true));
+            Assert.Same(this.Items[1], this.Selected);
+            Assert.Equal(60, this.Slider.Value);
+            Assert.Equal(40, MixerVolume(1));
+            Assert.False(this._control.AudioCaptureEnabled);
+            Assert.False(this.Warning.Visible);
+
+            this._control.LoadAudioDevice(new AudioDevice("USB Headset", GonePath, 50, false));
+            Assert.Equal(3, this.Items.Length);
+            Assert.Same(this.Items[2], this.Selected);
+            Assert.Equal("USB Headset [Not available]", this.Selected.Text);
+            Assert.True(this.Selected.Font.Bold);
+            Assert.False(this.Slider.Enabled);
+            Assert.True(this.Warning.Visible);
+        }
+
+        [Fact]
+        public void ClickingAMicrophoneSelectsItAppliesTheVolumeAndRaisesAudioDeviceChanged()
+        {
+            AudioDeviceChangedEventArgs changed = null;
+            this._control.AudioDeviceChanged += (sender, e) => changed = e;
+            this._control.SelectBuiltInAudioDeviceOf(null);
+            this.Slider.Value = 30;
+
+            this.Items[1].PerformClick();
+
+            Assert.Equal(Webcam, this.List.Text);
+            Assert.Equal(Webcam, this.List.ToolTipText);
+            Assert.Equal(new[] { CheckState.Unchecked, CheckState.Indeterminate }, this.Items.Select(item => item.CheckState).ToArray());
+            Assert.Equal(70, MixerVolume(1));
+            Assert.Equal(Webcam, changed.AudioDeviceName);
+            Assert.Equal(WebcamPath, changed.AudioDeviceInstance);
+        }
+
+        [Fact]
+        public void ReleasingTheSliderSetsTheSelectedMicrophonesVolume()
+        {
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+
+            Send(this.Slider, "OnKeyDown", new KeyEventArgs(Keys.PageDown));
+            Send(this.Slider, "OnKeyUp", new KeyEventArgs(Keys.PageDown));
+            Assert.Equal(50, MixerVolume(1));
+
+            var bottom = new MouseEventArgs(MouseButtons.Left, 1, 5, this.Slider.Height - 1, 0);
+            Send(this.Slider, "OnMouseDown", bottom);
+            Send(this.Slider, "OnMouseUp", bottom);
+            Assert.Equal(0, MixerVolume(1));
+        }
+
+        [Fact]
+        public void MuteButtonFlipsCaptureAndShowsItsState()
+        {
+            var states = new List<bool>();
+            this._control.AudioCapturingStatusChanged += (sender, e) => states.Add(e.AudioCaptureEnabled);
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            var mute = this.Item<ToolStripButton>("tstripVolumeLevel");
+
+            mute.PerformClick();
+            Assert.Equal("Microphone is muted.", mute.ToolTipText);
+            Assert.Equal(Pixel("mute"), ((Bitmap)mute.Image).GetPixel(0, 0));
+
+            mute.PerformClick();
+            Assert.Equal("Microphone is NOT muted (at least for device selected)", mute.ToolTipText);
+            Assert.Equal(Pixel("unmute"), ((Bitmap)mute.Image).GetPixel(0, 0));
+            Assert.Equal(new[] { false, true }, states);
+        }
+
+        [Fact]
+        public void GetSelectedAudioDeviceGivesWhatTheHostSaves()
+        {
+            Assert.Null(this._control.GetSelectedAudioDevice());
+
+            this._control.LoadAudioDevice(new AudioDevice("USB Headset", GonePath, 50, true));
+            var saved = this._control.GetSelectedAudioDevice().Value;
+
+            Assert.Equal("USB Headset", saved.AudioDeviceDisplayName);
+            Assert.Equal(GonePath, saved.DevicePath);
+            Assert.Equal(75, saved.Volume);
+            Assert.False(saved.Mute);
+        }
+
+        [Fact]
+        public void SettingsButtonOpensTheRecordingTabOfTheSoundSettings()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var log = Path.Combine(folder, "arguments");
+            File.WriteAllText(Path.Combine(folder, "rundll32.exe"), "#!/bin/sh\necho \"$*\" > " + log + ".new && mv " + log + ".new " + log + "\n");
+            Process.Start("chmod", "+x " + Path.Combine(folder, "rundll32.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+            this.Item<ToolStripButton>("ttsripSettings").PerformClick();
+
+            Assert.True(WaitFor(() => File.Exists(log)));
+            Assert.Equal("shell32.dll,Control_RunDLL mmsys.cpl,,1\n", File.ReadAllText(log));
+        }
+
         private T Item<T>(string name) where T : ToolStripItem
         {
             return (T)this._control.Controls.OfType<ToolStrip>().Select(strip => strip.Items[name]).First(item => item != null);
