@@ -116,6 +116,8 @@ namespace SellaNex
                 return previousSelectedAudioDevice.HasValue;
             }
 
+            this.ttsripSettings.Enabled = this.clrTrackBar.Enabled = this.tstripMicrophoneList.Enabled = true;
+
             var audioDeviceItemForCurrentVideoDevice = !previousSelectedAudioDevice.HasValue
                 ? this.UpdateUIValuesForFirstTime(videoDeviceMoniker)
                 : this.UpdateUiValuesForPreviousSelectedDevice(previousSelectedAudioDevice);

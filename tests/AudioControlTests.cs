@@ -184,6 +184,31 @@ namespace SellaNex.Tests
             Assert.Equal("shell32.dll,Control_RunDLL mmsys.cpl,,1\n", File.ReadAllText(log));
         }
 
+        [Fact]
+        public void MuteButtonAsksForTheStoppedAudioServiceAndResumesOnceItRuns()
+        {
+            Environment.SetEnvironmentVariable("AUDIO_SERVICE", "Stopped");
+            this._control.InitializeAudioControl();
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            var mute = this.Item<ToolStripButton>("tstripVolumeLevel");
+            var settings = this.Item<ToolStripButton>("ttsripSettings");
+            Assert.StartsWith("Windows Audio service is not running.", mute.ToolTipText);
+
+            var requests = 0;
+            EventHandler leaveStopped = (sender, e) => requests++;
+            this._control.EnableAudioServiceRequested += leaveStopped;
+            mute.PerformClick();
+            Assert.Equal(1, requests);
+            Assert.Empty(this.Items);
+            Assert.False(this.List.Enabled || this.Slider.Enabled || settings.Enabled || this._control.AudioCaptureEnabled);
+
+            this._control.EnableAudioServiceRequested -= leaveStopped;
+            this._control.EnableAudioServiceRequested += (sender, e) => Environment.SetEnvironmentVariable("AUDIO_SERVICE", "Running");
+            mute.PerformClick();
+            Assert.Same(this.Items[1], this.Selected);
+            Assert.True(this.List.Enabled && this.Slider.Enabled && settings.Enabled && this._control.AudioCaptureEnabled);
+        }
+
         private T Item<T>(string name) where T : ToolStripItem
         {
             return (T)this._control.Controls.OfType<ToolStrip>().Select(strip => strip.Items[name]).First(item => item != null);
