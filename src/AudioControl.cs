@@ -496,8 +496,9 @@ namespace SellaNex
                         }));
 
                         // Capture restart is requested only when the selected device comes back.
-                        // It is raised directly on the event's thread, not through BeginInvoke.
-                        this.RaiseAudioCaptureRequestedEvent(itemToUpdate.Text, itemToUpdate.Tag.ToString());
+                        // It is raised directly on the event's thread, not through BeginInvoke, so
+                        // the item may still carry the suffix: the name is passed without it.
+                        this.RaiseAudioCaptureRequestedEvent(itemToUpdate.Text.Replace(_notAvailableString, string.Empty), itemToUpdate.Tag.ToString());
                     }
                     else
                     {
@@ -542,10 +543,12 @@ namespace SellaNex
 
         private static void UpdateUnAvailableAudioDeviceItemText(ToolStripMenuItem itemToUpdate)
         {
-            // The suffix is appended without checking whether it is already there. A second
-            // unavailable event for the same item adds it again, while the available path removes
-            // every occurrence.
-            itemToUpdate.Text = itemToUpdate.Text + _notAvailableString;
+            // The suffix is appended only once, however many unavailable events the item gets.
+            if (!itemToUpdate.Text.Contains(_notAvailableString))
+            {
+                itemToUpdate.Text = itemToUpdate.Text + _notAvailableString;
+            }
+
             using (var font = new Font(itemToUpdate.Font, FontStyle.Bold))
             {
                 itemToUpdate.Font = (Font)font.Clone();
@@ -648,7 +651,10 @@ namespace SellaNex
             if (toolStripMenuItem != null)
             {
                 toolStripMenuItem.Text = e.DeviceDetails.DeviceName;
-                this.SetToolTipAndSelectedAudioDeviceText(toolStripMenuItem.Text);
+                if (toolStripMenuItem.CheckState == CheckState.Indeterminate)
+                {
+                    this.SetToolTipAndSelectedAudioDeviceText(toolStripMenuItem.Text);
+                }
             }
         }
 

@@ -209,6 +209,53 @@ namespace SellaNex.Tests
             Assert.True(this.List.Enabled && this.Slider.Enabled && settings.Enabled && this._control.AudioCaptureEnabled);
         }
 
+        [Fact]
+        public void MarksTheSelectedMicrophoneNotAvailableWhileItIsGone()
+        {
+            AudioCaptureRequestedEventArgs requested = null;
+            this._control.AudioCaptureRequested += (sender, e) => requested = e;
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            try
+            {
+                WriteDevices(Baseline.Replace("Active\t" + Webcam, "UnPlugged\t" + Webcam));
+                Assert.True(WaitFor(() => this.Items[1].Text != Webcam));
+                WriteDevices(Baseline.Replace("Active\t" + Webcam + "\t" + WebcamPath + "\n", string.Empty));
+                WaitFor(() => false, 1500);
+                Assert.Equal(Webcam + " [Not available]", this.Items[1].Text);
+                Assert.True(this.Items[1].Font.Bold);
+                Assert.False(this.Slider.Enabled);
+                Assert.True(this.Warning.Visible);
+
+                WriteDevices(Baseline);
+                Assert.True(WaitFor(() => this.Items[1].Text == Webcam && requested != null));
+                Assert.False(this.Items[1].Font.Bold);
+                Assert.True(this.Slider.Enabled);
+                Assert.Equal(Webcam, requested.AudioDeviceName);
+                Assert.Equal(WebcamPath, requested.AudioDeviceInstance);
+            }
+            finally
+            {
+                WriteDevices(Baseline);
+            }
+        }
+
+        [Fact]
+        public void ShowsTheNewNameOfARenamedMicrophoneInItsItemOnly()
+        {
+            this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            try
+            {
+                WriteDevices(Baseline.Replace(Realtek, "Desk Microphone"));
+                Assert.True(WaitFor(() => this.Items[0].Text == "Desk Microphone"));
+                Assert.Equal(Webcam, this.List.Text);
+                Assert.Equal(Webcam, this.List.ToolTipText);
+            }
+            finally
+            {
+                WriteDevices(Baseline);
+            }
+        }
+
         private T Item<T>(string name) where T : ToolStripItem
         {
             return (T)this._control.Controls.OfType<ToolStrip>().Select(strip => strip.Items[name]).First(item => item != null);
