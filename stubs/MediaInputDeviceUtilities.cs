@@ -132,7 +132,6 @@ namespace MediaInputDeviceUtilities
     /// </summary>
     public sealed class AudioDeviceMonitor
     {
-        private static readonly Lazy<AudioDeviceMonitor> _instance = new Lazy<AudioDeviceMonitor>(() => new AudioDeviceMonitor());
         private List<DeviceDetails> _devices = DeviceDetails.ReadDeviceFile();
         private readonly Timer _timer;
 
@@ -141,10 +140,7 @@ namespace MediaInputDeviceUtilities
             this._timer = new Timer(this.Poll, null, 500, Timeout.Infinite);
         }
 
-        public static AudioDeviceMonitor Instance
-        {
-            get { return _instance.Value; }
-        }
+        public static AudioDeviceMonitor Instance { get; } = new AudioDeviceMonitor();
 
         public event EventHandler<DeviceAddedEventArgs> DeviceAdded;
         public event EventHandler<DeviceRemovedEventArgs> DeviceRemoved;

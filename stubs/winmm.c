@@ -151,22 +151,27 @@ int mixerGetLineControls(intptr_t mixer, MIXERLINECONTROLS *controls, int flags)
     return 0;
 }
 
+/* The volume of the mixer's device, or NULL where there is none; name gets the device's name. */
+static uint32_t *device_volume(intptr_t mixer, char *name, size_t name_size)
+{
+    char path[512];
+    return find_device((int)mixer, name, name_size, path, sizeof path) == 0 ? volume_of(path) : NULL;
+}
+
 int mixerGetControlDetails(intptr_t mixer, MIXERCONTROLDETAILS *details, int flags)
 {
-    char name[256], path[512];
-    uint32_t *volume;
-    if (find_device((int)mixer, name, sizeof name, path, sizeof path) != 0 || !(volume = volume_of(path)))
-        return MMSYSERR_BADDEVICEID;
+    char name[256];
+    uint32_t *volume = device_volume(mixer, name, sizeof name);
+    if (!volume) return MMSYSERR_BADDEVICEID;
     for (int i = 0; i < details->cChannels; i++) details->paDetails[i] = *volume;
     return 0;
 }
 
 int mixerSetControlDetails(intptr_t mixer, MIXERCONTROLDETAILS *details, int flags)
 {
-    char name[256], path[512];
-    uint32_t *volume;
-    if (find_device((int)mixer, name, sizeof name, path, sizeof path) != 0 || !(volume = volume_of(path)))
-        return MMSYSERR_BADDEVICEID;
+    char name[256];
+    uint32_t *volume = device_volume(mixer, name, sizeof name);
+    if (!volume) return MMSYSERR_BADDEVICEID;
     *volume = details->paDetails[0];
     fprintf(stderr, "winmm: volume of %s set to %u of 65535\n", name, *volume);
     return 0;
