@@ -174,10 +174,10 @@ namespace SellaNex
 
                 try
                 {
-                    // DeviceNumber is the item's position in the list, not a stored id. For the
-                    // list's positions to match wave-in numbers, an extra "not available" item
-                    // added for a missing device has to stay at the end of the list.
-                    using (WaveInEvent wavIn = new WaveInEvent() { DeviceNumber = _toolStripMenuItems.IndexOf(toolStripMenuItem) })
+                    // DeviceNumber is the position of the item's device path in the system device
+                    // list, which is indexed by wave-in number, so devices left out of the menu do
+                    // not shift the numbers of the others.
+                    using (WaveInEvent wavIn = new WaveInEvent() { DeviceNumber = AudioVideoMapper.GetSystemAudioDevices().ToList().FindIndex(device => device.devicePath == (string)toolStripMenuItem.Tag) })
                     {
                         // Only the first unsigned control on the mixer line is used as the volume
                         // control. The result is null if the line has none.
@@ -250,10 +250,8 @@ namespace SellaNex
                         if (!string.IsNullOrEmpty(systemAudioDevices[waveInDevice].devicePath))
                         {
                             // Menu items are built only for wave-in indices whose system device
-                            // has a path, and each item's position in _toolStripMenuItems is later
-                            // used as the WaveIn DeviceNumber. If any index is skipped here, the
-                            // list positions and the device numbers drift apart for every later
-                            // item.
+                            // has a path. The volume control finds the wave-in number again from
+                            // that path, so a skipped index does not move the later items' numbers.
                             var microphpneDeviceMenuItem = new ToolStripMenuItem(WaveIn.GetCapabilities(waveInDevice).ProductName)
                             {
                                 Tag = systemAudioDevices[waveInDevice].devicePath

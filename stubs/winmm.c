@@ -68,10 +68,10 @@ static int find_device(int number, char *name, size_t name_size, char *path, siz
     if (!file) return -1;
     while (result != 0 && fgets(line, sizeof line, file)) {
         char *state = strtok(line, "\t"), *device_name = strtok(NULL, "\t"), *device_path = strtok(NULL, "\r\n");
-        if (!state || !device_name || !device_path || strcmp(state, "Active") != 0) continue;
+        if (!state || !device_name || strcmp(state, "Active") != 0) continue;
         if (active++ == number) {
             snprintf(name, name_size, "%s", device_name);
-            snprintf(path, path_size, "%s", device_path);
+            snprintf(path, path_size, "%s", device_path ? device_path : "");
             result = 0;
         }
     }

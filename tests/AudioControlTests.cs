@@ -135,6 +135,21 @@ namespace SellaNex.Tests
             Send(this.Slider, "OnMouseDown", bottom);
             Send(this.Slider, "OnMouseUp", bottom);
             Assert.Equal(0, MixerVolume(1));
+
+            // A microphone without a device path is not listed, and the others keep their own mixer.
+            try
+            {
+                WriteDevices(Baseline.Replace(RealtekPath, string.Empty));
+                this._control.InitializeAudioControl();
+                this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+                Send(this.Slider, "OnKeyDown", new KeyEventArgs(Keys.PageDown));
+                Send(this.Slider, "OnKeyUp", new KeyEventArgs(Keys.PageDown));
+                Assert.Equal(50, MixerVolume(1));
+            }
+            finally
+            {
+                WriteDevices(Baseline);
+            }
         }
 
         [Fact]
