@@ -485,22 +485,21 @@ namespace SellaNex
                     if (itemToUpdate.CheckState == CheckState.Indeterminate)
                     {
                         // Device monitor events can arrive off the UI thread, so control and item
-                        // updates are marshalled with BeginInvoke. This requires the control
-                        // handle to already exist.
-                        this.BeginInvoke((MethodInvoker)(() =>
+                        // updates are marshalled to it once the control handle exists.
+                        this.RunOnUiThread((MethodInvoker)(() =>
                         {
                             this.EnableAudioControl();
                             UpdateAvailableAudioDeviceItemText(itemToUpdate);
                         }));
 
                         // Capture restart is requested only when the selected device comes back.
-                        // It is raised directly on the event's thread, not through BeginInvoke, so
+                        // It is raised directly on the event's thread, not through RunOnUiThread, so
                         // the item may still carry the suffix: the name is passed without it.
                         this.RaiseAudioCaptureRequestedEvent(itemToUpdate.Text.Replace(_notAvailableString, string.Empty), itemToUpdate.Tag.ToString());
                     }
                     else
                     {
-                        this.BeginInvoke((MethodInvoker)(() =>
+                        this.RunOnUiThread((MethodInvoker)(() =>
                         {
                             UpdateAvailableAudioDeviceItemText(itemToUpdate);
                         }));
@@ -512,7 +511,7 @@ namespace SellaNex
                 case CoreAudio.DeviceStates.UnPlugged:
                     if (itemToUpdate.CheckState == CheckState.Indeterminate)
                     {
-                        this.BeginInvoke((MethodInvoker)(() =>
+                        this.RunOnUiThread((MethodInvoker)(() =>
                         {
                             this.DisableAudioControl();
                             UpdateUnAvailableAudioDeviceItemText(itemToUpdate);
@@ -520,13 +519,27 @@ namespace SellaNex
                     }
                     else
                     {
-                        this.BeginInvoke((MethodInvoker)(() =>
+                        this.RunOnUiThread((MethodInvoker)(() =>
                         {
                             UpdateUnAvailableAudioDeviceItemText(itemToUpdate);
                         }));
                     }
 
                     break;
+            }
+        }
+
+        private void RunOnUiThread(MethodInvoker update)
+        {
+            // Before the control handle exists there is no message loop to marshal to, and
+            // BeginInvoke would throw, so the update runs on the event's thread.
+            if (this.IsHandleCreated)
+            {
+                this.BeginInvoke(update);
+            }
+            else
+            {
+                update();
             }
         }
 
@@ -648,11 +661,14 @@ namespace SellaNex
             var toolStripMenuItem = this.GetDeviceItemWhoseNameHasChanged(e.DeviceDetails);
             if (toolStripMenuItem != null)
             {
-                toolStripMenuItem.Text = e.DeviceDetails.DeviceName;
-                if (toolStripMenuItem.CheckState == CheckState.Indeterminate)
+                this.RunOnUiThread((MethodInvoker)(() =>
                 {
-                    this.SetToolTipAndSelectedAudioDeviceText(toolStripMenuItem.Text);
-                }
+                    toolStripMenuItem.Text = e.DeviceDetails.DeviceName;
+                    if (toolStripMenuItem.CheckState == CheckState.Indeterminate)
+                    {
+                        this.SetToolTipAndSelectedAudioDeviceText(toolStripMenuItem.Text);
+                    }
+                }));
             }
         }
 

@@ -230,10 +230,15 @@ namespace SellaNex.Tests
             AudioCaptureRequestedEventArgs requested = null;
             this._control.AudioCaptureRequested += (sender, e) => requested = e;
             this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            // A control whose handle is not created yet follows the change too.
+            var unshown = new AudioControl();
+            unshown.InitializeAudioControl();
+            unshown.SelectBuiltInAudioDeviceOf(WebcamMoniker);
             try
             {
                 WriteDevices(Baseline.Replace("Active\t" + Webcam, "UnPlugged\t" + Webcam));
                 Assert.True(WaitFor(() => this.Items[1].Text != Webcam));
+                Assert.True(WaitFor(() => unshown.GetSelectedAudioDeviceItem().Text == Webcam + " [Not available]"));
                 WriteDevices(Baseline.Replace("Active\t" + Webcam + "\t" + WebcamPath + "\n", string.Empty));
                 WaitFor(() => false, 1500);
                 Assert.Equal(Webcam + " [Not available]", this.Items[1].Text);
@@ -250,6 +255,7 @@ namespace SellaNex.Tests
             }
             finally
             {
+                unshown.Dispose();
                 WriteDevices(Baseline);
             }
         }
@@ -258,10 +264,13 @@ namespace SellaNex.Tests
         public void ShowsTheNewNameOfARenamedMicrophoneInItsItemOnly()
         {
             this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
+            bool? renamedOffTheUiThread = null;
+            this.Items[0].TextChanged += (sender, e) => renamedOffTheUiThread = this._control.InvokeRequired;
             try
             {
                 WriteDevices(Baseline.Replace(Realtek, "Desk Microphone"));
                 Assert.True(WaitFor(() => this.Items[0].Text == "Desk Microphone"));
+                Assert.False(renamedOffTheUiThread);
                 Assert.Equal(Webcam, this.List.Text);
                 Assert.Equal(Webcam, this.List.ToolTipText);
             }
