@@ -397,10 +397,9 @@ namespace SellaNex
                 return text;
             }
 
-            // When the text is too wide, the label shows the first 10 characters plus an ellipsis,
-            // and the full text stays in the tooltip. This assumes the text has at least 10
-            // characters.
-            return text.Substring(0, 10) + "…";
+            // When the text is too wide, the label shows at most the first 10 characters plus an
+            // ellipsis, and the full text stays in the tooltip.
+            return text.Substring(0, Math.Min(10, text.Length)) + "…";
         }
 
         private void SetDefaultValues(ToolStripMenuItem toolStripMenuItem)
