@@ -33,9 +33,9 @@ namespace SellaNex
 
         private IContainer components;
         private ToolStrip tstripSettingsContainer;
-        private ToolStrip tstripMicrophoneValume;
+        private ToolStrip tstripMicrophoneVolume;
         private ToolStrip tstripMicrophone;
-        private ToolStripButton ttsripSettings;
+        private ToolStripButton tstripSettings;
         private ToolStripDropDownButton tstripMicrophoneList;
         private PictureBox pbxWarningImage;
         private ToolTip ttpVolumeLevel;
@@ -101,12 +101,12 @@ namespace SellaNex
         {
             // Existing items are cleared first so the Indeterminate state used to mark the
             // selection stays on at most one item.
-            this.UnckeckAllToolStripMenuItems();
+            this.UncheckAllToolStripMenuItems();
             this._videoDeviceMoniker = videoDeviceMoniker;
             this._previousSelectedAudioDevice = previousSelectedAudioDevice;
             if (IsAudioServiceStopped())
             {
-                this.ttsripSettings.Enabled = this.clrTrackBar.Enabled = this.tstripMicrophoneList.Enabled = false;
+                this.tstripSettings.Enabled = this.clrTrackBar.Enabled = this.tstripMicrophoneList.Enabled = false;
                 this._audioCaptureEnabled = false;
                 this.UpdateAudioCapturingStatus();
 
@@ -116,10 +116,10 @@ namespace SellaNex
                 return previousSelectedAudioDevice.HasValue;
             }
 
-            this.ttsripSettings.Enabled = this.clrTrackBar.Enabled = this.tstripMicrophoneList.Enabled = true;
+            this.tstripSettings.Enabled = this.clrTrackBar.Enabled = this.tstripMicrophoneList.Enabled = true;
 
             var audioDeviceItemForCurrentVideoDevice = !previousSelectedAudioDevice.HasValue
-                ? this.UpdateUIValuesForFirstTime(videoDeviceMoniker)
+                ? this.UpdateUiValuesForFirstTime(videoDeviceMoniker)
                 : this.UpdateUiValuesForPreviousSelectedDevice(previousSelectedAudioDevice);
 
             // Volume is reapplied only when restoring a previous device. For a first-time
@@ -169,7 +169,7 @@ namespace SellaNex
             // is disabled instead of being opened.
             if (toolStripMenuItem != null && !toolStripMenuItem.Text.Contains(_notAvailableString))
             {
-                tstripMicrophoneValume.Enabled = clrTrackBar.Enabled = true;
+                tstripMicrophoneVolume.Enabled = clrTrackBar.Enabled = true;
                 this.pbxWarningImage.Visible = false;
 
                 try
@@ -177,11 +177,11 @@ namespace SellaNex
                     // DeviceNumber is the position of the item's device path in the system device
                     // list, which is indexed by wave-in number, so devices left out of the menu do
                     // not shift the numbers of the others.
-                    using (WaveInEvent wavIn = new WaveInEvent() { DeviceNumber = AudioVideoMapper.GetSystemAudioDevices().ToList().FindIndex(device => device.devicePath == (string)toolStripMenuItem.Tag) })
+                    using (WaveInEvent waveIn = new WaveInEvent() { DeviceNumber = AudioVideoMapper.GetSystemAudioDevices().ToList().FindIndex(device => device.devicePath == (string)toolStripMenuItem.Tag) })
                     {
                         // Only the first unsigned control on the mixer line is used as the volume
                         // control. The result is null if the line has none.
-                        return wavIn.GetMixerLine().Controls.OfType<UnsignedMixerControl>().FirstOrDefault();
+                        return waveIn.GetMixerLine().Controls.OfType<UnsignedMixerControl>().FirstOrDefault();
                     }
                 }
                 catch (MmException)
@@ -221,13 +221,13 @@ namespace SellaNex
 
         private void DisableAudioControl()
         {
-            tstripMicrophoneValume.Enabled = clrTrackBar.Enabled = false;
+            tstripMicrophoneVolume.Enabled = clrTrackBar.Enabled = false;
             pbxWarningImage.Visible = true;
         }
 
         private void EnableAudioControl()
         {
-            tstripMicrophoneValume.Enabled = clrTrackBar.Enabled = true;
+            tstripMicrophoneVolume.Enabled = clrTrackBar.Enabled = true;
             pbxWarningImage.Visible = false;
         }
 
@@ -252,11 +252,11 @@ namespace SellaNex
                             // Menu items are built only for wave-in indices whose system device
                             // has a path. The volume control finds the wave-in number again from
                             // that path, so a skipped index does not move the later items' numbers.
-                            var microphpneDeviceMenuItem = new ToolStripMenuItem(WaveIn.GetCapabilities(waveInDevice).ProductName)
+                            var microphoneDeviceMenuItem = new ToolStripMenuItem(WaveIn.GetCapabilities(waveInDevice).ProductName)
                             {
                                 Tag = systemAudioDevices[waveInDevice].devicePath
                             };
-                            this._toolStripMenuItems.Add(microphpneDeviceMenuItem);
+                            this._toolStripMenuItems.Add(microphoneDeviceMenuItem);
                         }
                     }
                 }
@@ -338,7 +338,7 @@ namespace SellaNex
             return audioDeviceItemForCurrentVideoDevice;
         }
 
-        private ToolStripMenuItem UpdateUIValuesForFirstTime(string videoDeviceMoniker)
+        private ToolStripMenuItem UpdateUiValuesForFirstTime(string videoDeviceMoniker)
         {
             var mappingResult = AudioVideoMapper.FindAudioDeviceFor(videoDeviceMoniker);
             // deviceId is converted to an int and used as a wave-in index to read the product
@@ -448,7 +448,7 @@ namespace SellaNex
 
         #region ToolStripMenuItemHandling
 
-        private void UnckeckAllToolStripMenuItems()
+        private void UncheckAllToolStripMenuItems()
         {
             foreach (ToolStripMenuItem toolStripMenuItem in this.tstripMicrophoneList.DropDownItems)
             {
@@ -574,7 +574,7 @@ namespace SellaNex
             return result;
         }
 
-        private ToolStripMenuItem GetDisabledAudioDeviceItem(string audioDevicePath)
+        private ToolStripMenuItem GetAudioDeviceItem(string audioDevicePath)
         {
             return this._toolStripMenuItems.FirstOrDefault(item => audioDevicePath.Equals(item.Tag));
         }
@@ -585,7 +585,7 @@ namespace SellaNex
 
         private void stripMenuItem_Click(object sender, EventArgs e)
         {
-            this.UnckeckAllToolStripMenuItems();
+            this.UncheckAllToolStripMenuItems();
             var stripMenuItem = (ToolStripMenuItem)sender;
             // The current slider volume is applied to the newly chosen device before it is marked
             // selected.
@@ -621,16 +621,16 @@ namespace SellaNex
             this.SetVolume(this.GetSelectedAudioDeviceItem(), 100 - this.clrTrackBar.Value);
         }
 
-        private void ttsripSettings_Click(object sender, EventArgs e)
+        private void tstripSettings_Click(object sender, EventArgs e)
         {
             var dialog = new MicrophonePropertiesDialog();
             dialog.ShowMicrophonePropertiesDialog();
         }
 
-        #region DeviceMonitoredEventHandled
+        #region AudioDeviceMonitorEventHandlers
         private void AudioDeviceMonitor_DeviceStateChanged(object sender, DeviceStateChangedEventArgs e)
         {
-            var toolStripMenuItem = this.GetDisabledAudioDeviceItem(e.DeviceDetails.DevicePath);
+            var toolStripMenuItem = this.GetAudioDeviceItem(e.DeviceDetails.DevicePath);
             if (toolStripMenuItem != null)
             {
                 this.UpdateAudioDeviceStatus(e.DwNewState, toolStripMenuItem);
@@ -639,7 +639,7 @@ namespace SellaNex
 
         private void AudioDeviceMonitor_DeviceRemoved(object sender, DeviceRemovedEventArgs e)
         {
-            var toolStripMenuItem = this.GetDisabledAudioDeviceItem(e.DeviceDetails.DevicePath);
+            var toolStripMenuItem = this.GetAudioDeviceItem(e.DeviceDetails.DevicePath);
             if (toolStripMenuItem != null)
             {
                 this.UpdateAudioDeviceStatus(CoreAudio.DeviceStates.NotPresent, toolStripMenuItem);
@@ -648,7 +648,7 @@ namespace SellaNex
 
         private void AudioDeviceMonitor_DeviceAdded(object sender, DeviceAddedEventArgs e)
         {
-            var toolStripMenuItem = this.GetDisabledAudioDeviceItem(e.DeviceDetails.DevicePath);
+            var toolStripMenuItem = this.GetAudioDeviceItem(e.DeviceDetails.DevicePath);
             if (toolStripMenuItem != null)
             {
                 this.UpdateAudioDeviceStatus(CoreAudio.DeviceStates.Active, toolStripMenuItem);
@@ -708,8 +708,8 @@ namespace SellaNex
             components = new Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AudioControl));
             tstripSettingsContainer = new System.Windows.Forms.ToolStrip();
-            ttsripSettings = new System.Windows.Forms.ToolStripButton();
-            tstripMicrophoneValume = new System.Windows.Forms.ToolStrip();
+            tstripSettings = new System.Windows.Forms.ToolStripButton();
+            tstripMicrophoneVolume = new System.Windows.Forms.ToolStrip();
             tstripMicrophone = new System.Windows.Forms.ToolStrip();
             tstripMicrophoneList = new System.Windows.Forms.ToolStripDropDownButton();
             ttpVolumeLevel = new System.Windows.Forms.ToolTip(components);
@@ -717,7 +717,7 @@ namespace SellaNex
             clrTrackBar = new DSColorSlider.ColorSlider();
             tstripVolumeLevel = new ToolStripButton();
             tstripSettingsContainer.SuspendLayout();
-            tstripMicrophoneValume.SuspendLayout();
+            tstripMicrophoneVolume.SuspendLayout();
             tstripMicrophone.SuspendLayout();
             ((ISupportInitialize)pbxWarningImage).BeginInit();
             SuspendLayout();
@@ -728,32 +728,32 @@ namespace SellaNex
             resources.ApplyResources(tstripSettingsContainer, "tstripSettingsContainer");
             tstripSettingsContainer.ImageScalingSize = new System.Drawing.Size(25, 25);
             tstripSettingsContainer.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            ttsripSettings});
+            tstripSettings});
             tstripSettingsContainer.LayoutStyle = System.Windows.Forms.ToolStripLayoutStyle.Flow;
             tstripSettingsContainer.Name = "tstripSettingsContainer";
             tstripSettingsContainer.RenderMode = System.Windows.Forms.ToolStripRenderMode.System;
             tstripSettingsContainer.TabStop = true;
             // 
-            // ttsripSettings
+            // tstripSettings
             // 
-            ttsripSettings.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-            ttsripSettings.Image = global::SellaNex.Properties.Resources.Settings_32;
-            resources.ApplyResources(ttsripSettings, "ttsripSettings");
-            ttsripSettings.Name = "ttsripSettings";
-            ttsripSettings.Padding = new System.Windows.Forms.Padding(4);
-            ttsripSettings.Click += ttsripSettings_Click;
+            tstripSettings.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
+            tstripSettings.Image = global::SellaNex.Properties.Resources.Settings_32;
+            resources.ApplyResources(tstripSettings, "tstripSettings");
+            tstripSettings.Name = "tstripSettings";
+            tstripSettings.Padding = new System.Windows.Forms.Padding(4);
+            tstripSettings.Click += tstripSettings_Click;
             // 
-            // tstripMicrophoneValume
+            // tstripMicrophoneVolume
             // 
-            resources.ApplyResources(tstripMicrophoneValume, "tstripMicrophoneValume");
-            tstripMicrophoneValume.BackColor = System.Drawing.Color.Transparent;
-            tstripMicrophoneValume.ImageScalingSize = new System.Drawing.Size(25, 25);
-            tstripMicrophoneValume.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            resources.ApplyResources(tstripMicrophoneVolume, "tstripMicrophoneVolume");
+            tstripMicrophoneVolume.BackColor = System.Drawing.Color.Transparent;
+            tstripMicrophoneVolume.ImageScalingSize = new System.Drawing.Size(25, 25);
+            tstripMicrophoneVolume.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             tstripVolumeLevel});
-            tstripMicrophoneValume.LayoutStyle = System.Windows.Forms.ToolStripLayoutStyle.Flow;
-            tstripMicrophoneValume.Name = "tstripMicrophoneValume";
-            tstripMicrophoneValume.RenderMode = System.Windows.Forms.ToolStripRenderMode.System;
-            tstripMicrophoneValume.TabStop = true;
+            tstripMicrophoneVolume.LayoutStyle = System.Windows.Forms.ToolStripLayoutStyle.Flow;
+            tstripMicrophoneVolume.Name = "tstripMicrophoneVolume";
+            tstripMicrophoneVolume.RenderMode = System.Windows.Forms.ToolStripRenderMode.System;
+            tstripMicrophoneVolume.TabStop = true;
             // 
             // tstripMicrophone
             // 
@@ -822,13 +822,13 @@ namespace SellaNex
             Controls.Add(pbxWarningImage);
             Controls.Add(clrTrackBar);
             Controls.Add(tstripSettingsContainer);
-            Controls.Add(tstripMicrophoneValume);
+            Controls.Add(tstripMicrophoneVolume);
             Controls.Add(tstripMicrophone);
             Name = "AudioControl";
             tstripSettingsContainer.ResumeLayout(false);
             tstripSettingsContainer.PerformLayout();
-            tstripMicrophoneValume.ResumeLayout(false);
-            tstripMicrophoneValume.PerformLayout();
+            tstripMicrophoneVolume.ResumeLayout(false);
+            tstripMicrophoneVolume.PerformLayout();
             tstripMicrophone.ResumeLayout(false);
             tstripMicrophone.PerformLayout();
             ((ISupportInitialize)pbxWarningImage).EndInit();

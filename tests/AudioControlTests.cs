@@ -193,7 +193,7 @@ namespace SellaNex.Tests
             Process.Start("chmod", "+x " + Path.Combine(folder, "rundll32.exe")).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
 
-            this.Item<ToolStripButton>("ttsripSettings").PerformClick();
+            this.Item<ToolStripButton>("tstripSettings").PerformClick();
 
             Assert.True(WaitFor(() => File.Exists(log)));
             Assert.Equal("shell32.dll,Control_RunDLL mmsys.cpl,,1\n", File.ReadAllText(log));
@@ -206,7 +206,7 @@ namespace SellaNex.Tests
             this._control.InitializeAudioControl();
             this._control.SelectBuiltInAudioDeviceOf(WebcamMoniker);
             var mute = this.Item<ToolStripButton>("tstripVolumeLevel");
-            var settings = this.Item<ToolStripButton>("ttsripSettings");
+            var settings = this.Item<ToolStripButton>("tstripSettings");
             Assert.StartsWith("Windows Audio service is not running.", mute.ToolTipText);
 
             var requests = 0;
