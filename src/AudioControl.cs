@@ -142,8 +142,7 @@ namespace SellaNex
 
         public static bool IsAudioServiceStopped()
         {
-            var serviceController = new ServiceController();
-            return serviceController.IsStopped(ServiceType.AudioOnly);
+            return new ServiceController().IsStopped(ServiceType.AudioOnly);
         }
 
         public void SetVolume(ToolStripMenuItem toolStripMenuItem, int volume)
@@ -304,7 +303,6 @@ namespace SellaNex
                     var audioDevice = previousSelectedAudioDevice.Value;
                     if (!string.IsNullOrEmpty(audioDevice.AudioDeviceDisplayName))
                     {
-                        audioDevice = previousSelectedAudioDevice.Value;
                         // The bold font is a clone, because the temporary font is disposed when
                         // the using block ends while the item keeps its own copy.
                         audioDeviceItemForCurrentVideoDevice = new ToolStripMenuItem(audioDevice.AudioDeviceDisplayName + _notAvailableString)
@@ -385,9 +383,8 @@ namespace SellaNex
 
         private void SetToolTipAndSelectedAudioDeviceText(string toolTipText)
         {
-            var selectedAudioDevice = GetTextWithEllipses(toolTipText);
             this.tstripMicrophoneList.ToolTipText = toolTipText;
-            this.tstripMicrophoneList.Text = selectedAudioDevice;
+            this.tstripMicrophoneList.Text = GetTextWithEllipses(toolTipText);
         }
 
         private string GetTextWithEllipses(string text)
@@ -485,11 +482,11 @@ namespace SellaNex
                     {
                         // Device monitor events can arrive off the UI thread, so control and item
                         // updates are marshalled to it once the control handle exists.
-                        this.RunOnUiThread((MethodInvoker)(() =>
+                        this.RunOnUiThread(() =>
                         {
                             this.EnableAudioControl();
                             UpdateAvailableAudioDeviceItemText(itemToUpdate);
-                        }));
+                        });
 
                         // Capture restart is requested only when the selected device comes back.
                         // It is raised directly on the event's thread, not through RunOnUiThread, so
@@ -498,10 +495,10 @@ namespace SellaNex
                     }
                     else
                     {
-                        this.RunOnUiThread((MethodInvoker)(() =>
+                        this.RunOnUiThread(() =>
                         {
                             UpdateAvailableAudioDeviceItemText(itemToUpdate);
-                        }));
+                        });
                     }
 
                     break;
@@ -510,18 +507,18 @@ namespace SellaNex
                 case CoreAudio.DeviceStates.UnPlugged:
                     if (itemToUpdate.CheckState == CheckState.Indeterminate)
                     {
-                        this.RunOnUiThread((MethodInvoker)(() =>
+                        this.RunOnUiThread(() =>
                         {
                             this.DisableAudioControl();
                             UpdateUnAvailableAudioDeviceItemText(itemToUpdate);
-                        }));
+                        });
                     }
                     else
                     {
-                        this.RunOnUiThread((MethodInvoker)(() =>
+                        this.RunOnUiThread(() =>
                         {
                             UpdateUnAvailableAudioDeviceItemText(itemToUpdate);
-                        }));
+                        });
                     }
 
                     break;
@@ -570,8 +567,7 @@ namespace SellaNex
             // A match needs the same path but different text. An item whose text ends with " [Not
             // available]" therefore always counts as renamed, and the rename replaces its text
             // without the suffix.
-            var result = this._toolStripMenuItems.FirstOrDefault(item => deviceDetails.DevicePath.Equals(item.Tag) && !item.Text.Equals(deviceDetails.DeviceName));
-            return result;
+            return this._toolStripMenuItems.FirstOrDefault(item => deviceDetails.DevicePath.Equals(item.Tag) && !item.Text.Equals(deviceDetails.DeviceName));
         }
 
         private ToolStripMenuItem GetAudioDeviceItem(string audioDevicePath)
@@ -660,14 +656,14 @@ namespace SellaNex
             var toolStripMenuItem = this.GetDeviceItemWhoseNameHasChanged(e.DeviceDetails);
             if (toolStripMenuItem != null)
             {
-                this.RunOnUiThread((MethodInvoker)(() =>
+                this.RunOnUiThread(() =>
                 {
                     toolStripMenuItem.Text = e.DeviceDetails.DeviceName;
                     if (toolStripMenuItem.CheckState == CheckState.Indeterminate)
                     {
                         this.SetToolTipAndSelectedAudioDeviceText(toolStripMenuItem.Text);
                     }
-                }));
+                });
             }
         }
 
@@ -794,9 +790,9 @@ namespace SellaNex
             clrTrackBar.BorderRoundRectSize = new System.Drawing.Size(1, 1);
             clrTrackBar.ElapsedInnerColor = System.Drawing.SystemColors.Control;
             clrTrackBar.ElapsedOuterColor = System.Drawing.SystemColors.Control;
-            clrTrackBar.LargeChange = ((uint)(25u));
+            clrTrackBar.LargeChange = 25u;
             clrTrackBar.Name = "clrTrackBar";
-            clrTrackBar.SmallChange = ((uint)(5u));
+            clrTrackBar.SmallChange = 5u;
             clrTrackBar.ThumbOuterColor = System.Drawing.Color.DimGray;
             clrTrackBar.ThumbPenColor = System.Drawing.SystemColors.ControlLight;
             clrTrackBar.ThumbRoundRectSize = new System.Drawing.Size(5, 5);
